@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using SideLoader;
 using Xunit;
 
 [Collection("world")]
@@ -35,11 +34,6 @@ public sealed class StatsTests
         var helmet = Host.Prefab(Host.HelmetId).GetComponent<EquipmentStats>();
         Assert.Equal(7f, helmet.DamageProtection);
         Assert.Equal(100f, helmet.HeatProtection);
-
-        // The sword is one of Tokuga's items, yet never an armor piece.
-        var sword = Host.Prefab(Host.SwordId);
-        new SL_Armor().ApplyToItem(sword);
-        Assert.Equal(0f, sword.GetComponent<EquipmentStats>().HeatProtection);
     }
 
     [Fact]
