@@ -85,8 +85,9 @@ public static class Host
         merchant.HolderUID = (UID)holderUID;
         merchant.MerchantPouch = new GameObject("MerchantPouch").AddComponent<MerchantPouch>();
         merchant.MerchantPouch.Merchant = merchant;
-        merchant.gameObject.AddComponent<Dropable>().ItemIDs = DonorIds;
-        merchant.GetComponent<Dropable>().GenerateContents(merchant.MerchantPouch.transform);
+        var dropable = merchant.gameObject.AddComponent<Dropable>();
+        dropable.ItemIDs = DonorIds;
+        dropable.GenerateContents(merchant.MerchantPouch.transform);
         return merchant;
     }
 

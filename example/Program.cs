@@ -33,8 +33,8 @@ public static class Program
             slot.PositionVisuals(Host.Prefab(itemID));
             PrintVisual("Equipped", clone);
         }
-        var blade = Host.Prefab(Host.SwordId).VisualPrefab.Find("SwordTest");
-        Console.WriteLine("SwordTest mesh: " + blade.GetComponent<MeshFilter>().sharedMesh.name + ", " + blade.GetComponent<MeshFilter>().sharedMesh.vertexCount + " vertices");
+        var mesh = Host.Prefab(Host.SwordId).VisualPrefab.Find("SwordTest").GetComponent<MeshFilter>().sharedMesh;
+        Console.WriteLine("SwordTest mesh: " + mesh.name + ", " + mesh.vertexCount + " vertices");
         foreach (int itemID in new[] { Host.SwordId, Host.IronSwordId })
         {
             var icon = ResourcesPrefabManager.Instance.GetItemIcon(Host.Prefab(itemID));

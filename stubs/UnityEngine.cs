@@ -139,11 +139,9 @@ namespace UnityEngine
         public Vector3[] normals { get; set; }
         public Vector2[] uv { get; set; }
         public int vertexCount => vertices.Length;
-        private readonly Dictionary<int, int[]> submeshes = new Dictionary<int, int[]>();
 
-        public void SetTriangles(int[] triangles, int submesh) => submeshes[submesh] = triangles;
-
-        // Bounds and tangents serve the renderer, which is not here.
+        // Triangles, bounds and tangents serve the renderer, which is not here.
+        public void SetTriangles(int[] triangles, int submesh) { }
         public void RecalculateBounds() { }
         public void RecalculateTangents() { }
     }
