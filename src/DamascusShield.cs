@@ -19,7 +19,7 @@ internal static class DamascusShield {
     private static readonly int MainTex = Shader.PropertyToID("_MainTex");
     private static readonly int GenTex = Shader.PropertyToID("_GenTex");
     private static readonly int NormTex = Shader.PropertyToID("_NormTex");
-    private static Finish pistolFinish;
+    private static Finish shieldFinish;
 
     /// <summary>
     /// The textures load when an instance is built, once in Initialize, and every recolored
@@ -48,7 +48,7 @@ internal static class DamascusShield {
     private static HashSet<string> seededSaves;
 
     internal static void Initialize(ConfigFile config, ManualLogSource logger) {
-        pistolFinish = new Finish();
+        shieldFinish = new Finish();
         seeded = config.Bind("Shop State", "ShieldSeededSaves", "",
             "Saves that received initial Damascus Shield shop stock.");
         // RemoveEmptyEntries makes the empty default an empty set rather than one blank key.
@@ -210,7 +210,7 @@ internal static class DamascusShield {
                 Material source = materials[i];
                 if (!source || !source.HasProperty(MainTex) || !source.HasProperty(GenTex) ||
                     !source.HasProperty(NormTex)) continue;
-                Finish finish = pistolFinish.Matches(source) ? pistolFinish : null;
+                Finish finish = shieldFinish.Matches(source) ? shieldFinish : null;
                 if (finish is null) continue;
                 matched++;
                 // Skipping slots that already carry both textures stops a fresh material from
