@@ -336,17 +336,16 @@ internal static class DamascusPistol
 
                 // Counted even when already finished, so the result is the number of matching
                 // materials.
-                Finish match = pistolFinish.Matches(old) ? pistolFinish : null;
-                if (match == null)
+                if (!pistolFinish.Matches(old))
                 {
                     continue;
                 }
                 changed++;
                 // Already-finished materials are skipped, so repeated clone and equip calls do not
                 // build a new material each time.
-                if (old.GetTexture(MainTex) == match.Albedo &&
-                    old.GetTexture(GenTex) == match.Surface &&
-                    old.GetTexture(NormTex) == match.Normal)
+                if (old.GetTexture(MainTex) == pistolFinish.Albedo &&
+                    old.GetTexture(GenTex) == pistolFinish.Surface &&
+                    old.GetTexture(NormTex) == pistolFinish.Normal)
                 {
                     continue;
                 }
@@ -355,11 +354,11 @@ internal static class DamascusPistol
                 // textures.
                 var finish = new Material(old)
                 {
-                    name = "DamascusPistolSteelAndEbony",
+                    name = Finish.MaterialName,
                 };
-                finish.SetTexture(MainTex, match.Albedo);
-                finish.SetTexture(GenTex, match.Surface);
-                finish.SetTexture(NormTex, match.Normal);
+                finish.SetTexture(MainTex, pistolFinish.Albedo);
+                finish.SetTexture(GenTex, pistolFinish.Surface);
+                finish.SetTexture(NormTex, pistolFinish.Normal);
 
                 finish.DisableKeyword("_DETAIL");
                 finish.DisableKeyword("_DETAIL_ALBEDO");

@@ -210,18 +210,17 @@ internal static class DamascusShield {
                 Material source = materials[i];
                 if (!source || !source.HasProperty(MainTex) || !source.HasProperty(GenTex) ||
                     !source.HasProperty(NormTex)) continue;
-                Finish finish = shieldFinish.Matches(source) ? shieldFinish : null;
-                if (finish is null) continue;
+                if (!shieldFinish.Matches(source)) continue;
                 matched++;
                 // Skipping slots that already carry both textures stops a fresh material from
                 // being made on every equip.
-                if (source.GetTexture(MainTex) == finish.Albedo &&
-                    source.GetTexture(GenTex) == finish.Surface) continue;
+                if (source.GetTexture(MainTex) == shieldFinish.Albedo &&
+                    source.GetTexture(GenTex) == shieldFinish.Surface) continue;
                 Material replacement = new Material(source) {
                     name = Finish.MaterialName,
                 };
-                replacement.SetTexture(MainTex, finish.Albedo);
-                replacement.SetTexture(GenTex, finish.Surface);
+                replacement.SetTexture(MainTex, shieldFinish.Albedo);
+                replacement.SetTexture(GenTex, shieldFinish.Surface);
                 replacement.DisableKeyword("_DETAIL");
                 replacement.DisableKeyword("_DETAIL_ALBEDO");
                 replacement.DisableKeyword("_DETAIL_TEXTURED");
