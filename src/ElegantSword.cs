@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -13,7 +14,6 @@ using UnityEngine;
 internal static class ElegantSword {
     private const int ItemId = -847510;
     private const int IronSwordId = 2000010;
-    private const int BladeId = ItemId;
     private static Mesh sword;
     private static ManualLogSource log;
     private static Texture2D albedo, surface, normal;
@@ -35,8 +35,8 @@ internal static class ElegantSword {
         icon = Sprite.Create(iconTexture, new Rect(0, 0, iconTexture.width, iconTexture.height),
             new Vector2(.5f, .5f), 100f);
         var harmony = new Harmony("ralnelin.elegantsword");
-        Type visualTypeOuter = AccessTools.TypeByName("SideLoader.CustomItemVisuals");
-        harmony.Patch(AccessTools.Method(visualTypeOuter, "CloneAndSetVisuals"),
+        Type visuals = AccessTools.TypeByName("SideLoader.CustomItemVisuals");
+        harmony.Patch(AccessTools.Method(visuals, "CloneAndSetVisuals"),
             postfix: Hook("AfterClone"));
         harmony.Patch(AccessTools.Method(typeof(VisualSlot), "PositionVisuals",
             new[] { typeof(Item) }), postfix: Hook("AfterEquip"));
@@ -158,7 +158,7 @@ internal static class ElegantSword {
         for (int a = 0; a < attacks.Length; a++) {
             WeaponStats.AttackData attack = attacks[a];
             if (attack == null || attack.Damage == null || attack.Damage.Count == 0) continue;
-            var damage = new System.Collections.Generic.List<float>(attack.Damage);
+            var damage = new List<float>(attack.Damage);
             // Negative entries are copied as they are, without scaling.
             for (int i = 0; i < damage.Count; i++) if (damage[i] >= 0f) damage[i] = damage[i] * scale;
             float basePhysical = attack.Damage[0];
