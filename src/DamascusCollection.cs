@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 
 [BepInPlugin("brokenruune.damascuscollection", "Broken Telrorex's Damascus Collection", "1.0.0")]
