@@ -95,17 +95,17 @@ internal sealed class GearSettings
     private static float? Optional(float value) => value < 0 ? (float?)null : value;
     private static int? Optional(int value) => value < 0 ? (int?)null : value;
 
-    private static float ReadFloat(ConfigFile config, string section, string key, float value, float minimum, string description)
+    private static float ReadFloat(ConfigFile config, string section, string key, float defaultValue, float minimum, string description)
     {
         // The minimum of -1 is what allows the -1 setting; values are clamped to minimum..10000.
-        float configured = config.Bind(section, key, value, new ConfigDescription(description, new AcceptableValueRange<float>(minimum, 10000f))).Value;
+        float configured = config.Bind(section, key, defaultValue, new ConfigDescription(description, new AcceptableValueRange<float>(minimum, 10000f))).Value;
         // NaN falls back to the default.
-        return float.IsNaN(configured) ? value : configured;
+        return float.IsNaN(configured) ? defaultValue : configured;
     }
 
-    private static int ReadInt(ConfigFile config, string section, string key, int value, int minimum, string description)
+    private static int ReadInt(ConfigFile config, string section, string key, int defaultValue, int minimum, string description)
     {
-        return config.Bind(section, key, value, new ConfigDescription(description, new AcceptableValueRange<int>(minimum, 1000000))).Value;
+        return config.Bind(section, key, defaultValue, new ConfigDescription(description, new AcceptableValueRange<int>(minimum, 1000000))).Value;
     }
 
     internal static void SetShieldDamage(Item item, Item donor, float damage)
